@@ -12,6 +12,35 @@ public static class ReleaseManifestJson
     };
 }
 
+/// <summary>A release as published in releases/&lt;channel&gt;/latest.json.</summary>
+public sealed class ReleaseManifestDocument
+{
+    public string AppId { get; set; } = "";
+    public string Channel { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string MinimumLauncherVersion { get; set; } = "";
+    public string EntryExecutable { get; set; } = "";
+    public List<ReleaseManifestFile> Files { get; set; } = [];
+}
+
+/// <summary>One file of a release, relative to the install folder.</summary>
+public sealed class ReleaseManifestFile
+{
+    public string RelativePath { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+    public long ByteSize { get; set; }
+    public string DownloadUrl { get; set; } = "";
+}
+
+/// <summary>Written as taiga-client.json beside the game before it starts.</summary>
+public sealed class TaigaClientRuntimeConfig
+{
+    public string BackendBaseUrl { get; set; } = "";
+    public string ServerAddress { get; set; } = "";
+    public int ServerPort { get; set; }
+    public string ReleaseChannel { get; set; } = "";
+}
+
 /// <summary>Release naming and local containment constraints.</summary>
 public static class ReleaseSafety
 {

@@ -121,7 +121,7 @@ internal sealed class LauncherUpdater : IDisposable
 		// A missing Content-Length is accepted; CopyBounded still caps the body at ByteSize.
 		using var res = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, timeout.Token); res.EnsureSuccessStatusCode(); if (res.Content.Headers.ContentLength is { } advertised && advertised != file.ByteSize) throw new System.IO.InvalidDataException("Size mismatch: " + file.RelativePath);
 		// CreateNew fails if the target already exists instead of overwriting it.
-		using var input = await res.Content.ReadAsStreamAsync(timeout.Token); using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256); await using var output = new System.IO.FileStream(target, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, 128 * 1024, true);
+		using var input = await res.Content.ReadAsStreamAsync(timeout.Token); using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256); using var output = new System.IO.FileStream(target, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, 128 * 1024, true);
 		if (await CopyBounded(input, output, file.ByteSize, hasher, timeout.Token) != file.ByteSize || !System.Convert.ToHexString(hasher.GetHashAndReset()).Equals(file.Sha256, System.StringComparison.OrdinalIgnoreCase)) throw new System.IO.InvalidDataException("The release file could not be verified: " + file.RelativePath);
 	}
 	private static async System.Threading.Tasks.Task<long> CopyBounded(System.IO.Stream input, System.IO.Stream output, long limit, IncrementalHash? hash, System.Threading.CancellationToken ct)
