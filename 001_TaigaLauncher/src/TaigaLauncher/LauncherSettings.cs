@@ -5,7 +5,11 @@ namespace TaigaLauncher;
 
 internal sealed class LauncherSettings
 {
+#if FRIEND_BUILD
     public static bool IsFriendBuild => true;
+#else
+    public static bool IsFriendBuild => false;
+#endif
 
     /// <summary>
     /// Every problem with the embedded configuration throws InvalidDataException rather than
