@@ -12,7 +12,7 @@ internal sealed class TestFeed : IDisposable
     private readonly HttpListener listener = new();
     private readonly ConcurrentDictionary<string, byte[]> files = new();
     public string Url { get; }
-    public static byte[] Game => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Taiga MMO.exe"));
+    public static readonly byte[] Game = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Taiga MMO.exe"));
 
     public TestFeed()
     {
@@ -37,10 +37,10 @@ internal sealed class TestFeed : IDisposable
     }
 
     /// <summary>Serves the files under releases/&lt;channel&gt;/&lt;version&gt;/ and returns their manifest, not yet published.</summary>
-    public ReleaseManifestDocument Release(string version, string channel = "playtest", byte[]? data = null)
+    public ReleaseManifestDocument Release(string version, string channel = "playtest")
     {
         var release = new ReleaseManifestDocument { AppId = "taiga-mmo", Channel = channel, Version = version, MinimumLauncherVersion = "1.0.0", EntryExecutable = "Taiga MMO.exe" };
-        foreach (var (path, bytes) in new[] { ("Taiga MMO.exe", Game), ("data/release.txt", data ?? System.Text.Encoding.UTF8.GetBytes("release " + version)) })
+        foreach (var (path, bytes) in new[] { ("Taiga MMO.exe", Game), ("data/release.txt", System.Text.Encoding.UTF8.GetBytes("release " + version)) })
         {
             string url = $"releases/{channel}/{version}/{path}";
             files["/" + url] = bytes;
