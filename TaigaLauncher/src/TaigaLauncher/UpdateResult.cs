@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-using Taiga.ReleaseManifest;
-
 namespace TaigaLauncher;
 
 /// <summary>
