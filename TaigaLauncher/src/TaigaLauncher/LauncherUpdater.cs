@@ -64,7 +64,7 @@ internal sealed class LauncherUpdater : IDisposable
 			int count = 0;
 			foreach (var file in release.Files) {
 				var local = ReleaseSafety.Child(stage, file.RelativePath);
-				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(local!)!);
+				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(local)!);
 				var previous = previousPath == null ? null : ReleaseSafety.Child(previousPath, file.RelativePath);
 				// The copy is checked again because the source can change between the first check
 				// and the copy.
@@ -130,7 +130,7 @@ internal sealed class LauncherUpdater : IDisposable
 		// written; returns the total so callers can spot short bodies.
 		var chunk = new byte[128 * 1024]; long total = 0; while (true) { int count = await input.ReadAsync(chunk.AsMemory(), ct); if (count == 0) return total; total += count; if (total > limit) throw new System.IO.InvalidDataException("Download exceeds the advertised size."); hash?.AppendData(chunk, 0, count); await output.WriteAsync(chunk.AsMemory(0, count), ct); }
 	}
-	private static bool VerifyInstalled(string directory, ReleaseManifestDocument release) => release.Files.All(file => Matches(ReleaseSafety.Child(directory, file.RelativePath)!, file));
+	private static bool VerifyInstalled(string directory, ReleaseManifestDocument release) => release.Files.All(file => Matches(ReleaseSafety.Child(directory, file.RelativePath), file));
 	/// <summary>
 	/// The size is checked first, so files of the wrong length are never hashed.
 	/// </summary>
