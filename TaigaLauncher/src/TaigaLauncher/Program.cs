@@ -8,9 +8,9 @@ internal static class Program
 		// Only these two first arguments run without a window; the exit code is 0 on success and 1
 		// on failure.
 		if (args.Length > 0 && (args[0] == "--update-only" || args[0] == "--play-installed")) {
-			var logPath = Argument(args, "--result");
+			var resultPath = Argument(args, "--result");
 			// The result file is overwritten with each message, so it keeps the last one.
-			void Report(string message) { System.Console.WriteLine(message); if (logPath != null) System.IO.File.WriteAllText(logPath, message); }
+			void Report(string message) { System.Console.WriteLine(message); if (resultPath != null) System.IO.File.WriteAllText(resultPath, message); }
 			try {
 				LauncherSettings settings;
 				if (LauncherSettings.IsFriendBuild) settings = LauncherSettings.LoadFriend();
